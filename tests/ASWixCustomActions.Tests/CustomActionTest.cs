@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using Microsoft.Deployment.WindowsInstaller;
+using Xunit;
+
+// The custom actions share the process's environment and the stand-ins' state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ASWixCustomActions.Tests
+{
+    /// <summary>
+    /// Gives each test its own roaming, desktop and stand-in folders, and runs a custom action the
+    /// way ExampleHost does: a Session on the stand-in whose CustomActionData is set first.
+    /// </summary>
+    public abstract class CustomActionTest : IDisposable
+    {
+        protected readonly String m_root = Path.Combine(Path.GetTempPath(), "aswix-tests-" + Guid.NewGuid().ToString("N"));
+        protected readonly String m_installDir;
+        protected readonly String m_programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Tordarel Technologies");
+
+        protected CustomActionTest()
+        {
+            m_installDir = Path.Combine(m_root, "Program Files", "AS") + "/";
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(m_root, "config"));
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(m_root, "Desktop"));
+            Environment.SetEnvironmentVariable("WINDOWS_STUB_ROOT", Path.Combine(m_root, "stub"));
+        }
+
+        protected String Roaming(String a_path)
+        {
+            return Path.Combine(m_root, "config", "Tordarel Technologies", a_path);
+        }
+
+        protected String ProgramData(String a_path)
+        {
+            return Path.Combine(m_programData, a_path);
+        }
+
+        protected static void Write(String a_path, String a_text = "", bool a_readOnly = false)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(a_path));
+            File.WriteAllText(a_path, a_text);
+            if (a_readOnly)
+            {
+                File.SetAttributes(a_path, System.IO.FileAttributes.ReadOnly);
+            }
+        }
+
+        /// <summary>
+        /// Passes every key that the action reads, as the installer's property-setting action does.
+        /// </summary>
+        protected void Install(String a_build, String a_foundASEnterpriseStandards = "", String a_launchFileUpdateTool = "")
+        {
+            String data = String.Format("INSTALL_PRODTYPE={0};INSTALLDIR={1};FOUND_ASENTERPRISESTANDARDS={2};INSTALL_OPC=1;INSTALL_LAUNCHFILEUPDATETOOL={3}", a_build, m_installDir, a_foundASEnterpriseStandards, a_launchFileUpdateTool);
+            Assert.Equal(ActionResult.Success, CustomActions.BeforeInstallFinalize(NewSession(data)));
+        }
+
+        protected void Uninstall(String a_build, String a_versionAS = "")
+        {
+            String data = String.Format("INSTALL_PRODTYPE={0};INSTALLDIR={1};INSTALL_VERSIONAS={2}", a_build, m_installDir, a_versionAS);
+            Assert.Equal(ActionResult.Success, CustomActions.BeforeUninstallFinalize(NewSession(data)));
+        }
+
+        private static Session NewSession(String a_customActionData)
+        {
+            Session session = Session.FromHandle(new IntPtr(1), false);
+            session["CustomActionData"] = a_customActionData;
+            return session;
+        }
+
+        public virtual void Dispose()
+        {
+            foreach (String folder in new[] { m_root, m_programData })
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+    }
+}

@@ -18,6 +18,12 @@ namespace ASWixCustomActions.Tests
         protected readonly String m_installDir;
         protected readonly String m_programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Tordarel Technologies");
 
+        static CustomActionTest()
+        {
+            // Mono's own registry reads its folder once, at its first use.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "aswix-tests-registry-" + Guid.NewGuid().ToString("N")));
+        }
+
         protected CustomActionTest()
         {
             m_installDir = Path.Combine(m_root, "Program Files", "AS") + "/";
@@ -44,6 +50,28 @@ namespace ASWixCustomActions.Tests
             {
                 File.SetAttributes(a_path, System.IO.FileAttributes.ReadOnly);
             }
+        }
+
+        /// <summary>
+        /// Reads a string value back from the registry stand-in's files: null when the key or the
+        /// value is missing.
+        /// </summary>
+        protected String StubValue(String a_key, String a_name, bool a_win64)
+        {
+            String file = Path.Combine(StubKey(a_key, a_win64), ".values");
+            foreach (String line in File.Exists(file) ? File.ReadAllLines(file) : new String[0])
+            {
+                if (line.StartsWith(a_name + "="))
+                {
+                    return line.Substring(a_name.Length + 1);
+                }
+            }
+            return null;
+        }
+
+        protected String StubKey(String a_key, bool a_win64, String a_hive = "HKEY_CLASSES_ROOT")
+        {
+            return Path.Combine(m_root, "stub", "registry", a_hive, a_win64 ? "" : "WOW6432Node", a_key.Replace('\\', '/'));
         }
 
         /// <summary>

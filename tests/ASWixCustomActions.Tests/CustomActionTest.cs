@@ -14,14 +14,22 @@ namespace ASWixCustomActions.Tests
     /// </summary>
     public abstract class CustomActionTest : IDisposable
     {
-        protected readonly String m_root = Path.Combine(Path.GetTempPath(), "aswix-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly String s_runRoot = Path.Combine(Path.GetTempPath(), "aswix-tests-" + Guid.NewGuid().ToString("N"));
+        protected readonly String m_root = Path.Combine(s_runRoot, Guid.NewGuid().ToString("N"));
         protected readonly String m_installDir;
         protected readonly String m_programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Tordarel Technologies");
 
         static CustomActionTest()
         {
             // Mono's own registry reads its folder once, at its first use.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "aswix-tests-registry-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(s_runRoot, "registry"));
+            // The netsh.exe and certutil.exe stand-ins come first on PATH.
+            String folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "stubs", "netsh.exe")))
+            {
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            }
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         protected CustomActionTest()
@@ -98,11 +106,19 @@ namespace ASWixCustomActions.Tests
 
         public virtual void Dispose()
         {
+            // netsh and certutil, started without waiting, may still be writing the stand-ins' state.
             foreach (String folder in new[] { m_root, m_programData })
             {
-                if (Directory.Exists(folder))
+                for (int attempt = 0; Directory.Exists(folder); attempt++)
                 {
-                    Directory.Delete(folder, true);
+                    try
+                    {
+                        Directory.Delete(folder, true);
+                    }
+                    catch (IOException) when (attempt < 50)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
                 }
             }
         }

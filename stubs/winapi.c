@@ -62,9 +62,9 @@ static WCHAR *WideCopy(const WCHAR *a_text)
 static struct Property *FindProperty(const WCHAR *a_name)
 {
     struct Property *property;
+    size_t length = WideLength(a_name);
     for (property = g_properties; property != NULL; property = property->next)
     {
-        size_t length = WideLength(a_name);
         if (WideLength(property->name) == length && memcmp(property->name, a_name, length * sizeof(WCHAR)) == 0)
         {
             return property;
@@ -216,6 +216,15 @@ static int SubKeyFilter(const struct dirent *a_entry)
     return a_entry->d_type == DT_DIR && strcmp(a_entry->d_name, ".") != 0 && strcmp(a_entry->d_name, "..") != 0;
 }
 
+static void FreeSubKeys(struct dirent **a_entries, int a_count)
+{
+    while (a_count > 0)
+    {
+        free(a_entries[--a_count]);
+    }
+    free(a_entries);
+}
+
 int32_t RegCreateKeyEx(uint32_t a_key, const char *a_subKey, int32_t a_reserved, const char *a_class, int32_t a_options,
                        uint32_t a_access, void *a_security, uintptr_t *a_result, int32_t *a_disposition)
 {
@@ -283,7 +292,7 @@ int32_t RegEnumKeyEx(uintptr_t a_key, uint32_t a_index, char *a_name, uint32_t *
 {
     char folder[kPathMax];
     struct dirent **entries;
-    int count, index;
+    int count;
     int error = KeyFolder(a_key, 0, NULL, folder);
     if (error != ERROR_SUCCESS)
     {
@@ -311,11 +320,7 @@ int32_t RegEnumKeyEx(uintptr_t a_key, uint32_t a_index, char *a_name, uint32_t *
             *a_lastWriteTime = 0;
         }
     }
-    for (index = 0; index < count; index++)
-    {
-        free(entries[index]);
-    }
-    free(entries);
+    FreeSubKeys(entries, count);
     return error;
 }
 
@@ -454,19 +459,14 @@ int32_t RegDeleteKeyEx(uint32_t a_key, const char *a_subKey, uint32_t a_access, 
     {
         return ERROR_FILE_NOT_FOUND;
     }
-    while (count > 0)
+    FreeSubKeys(entries, count);
+    if (count > 0)
     {
-        free(entries[--count]);
-        error = ERROR_ACCESS_DENIED;
+        return ERROR_ACCESS_DENIED;
     }
-    free(entries);
-    if (error == ERROR_SUCCESS)
-    {
-        snprintf(file, kPathMax, "%s/.values", folder);
-        unlink(file);
-        error = rmdir(folder) == 0 ? ERROR_SUCCESS : ERROR_ACCESS_DENIED;
-    }
-    return error;
+    snprintf(file, kPathMax, "%s/.values", folder);
+    unlink(file);
+    return rmdir(folder) == 0 ? ERROR_SUCCESS : ERROR_ACCESS_DENIED;
 }
 
 /* ---------------------------------------------------------- msi.dll: installed products */

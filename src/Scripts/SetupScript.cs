@@ -370,9 +370,12 @@ namespace ASWixCustomActions.Scripts
                         if(!exception)
                         {
                             String newPath = currentFile.Replace(PastinstallRoaming, CurrentRoaming);
-                            // No directories are created here, so a file in a subfolder missing
-                            // from the current roaming tree fails. That failure aborts the rest of
-                            // the copy through the outer catch.
+                            //Create directory tree if not exist
+                            if (!Directory.Exists(Path.GetDirectoryName(newPath)))
+                            {
+                                Directory.CreateDirectory(Path.GetDirectoryName(newPath));
+                            }
+
                             File.Copy(currentFile, newPath, true);
                         }
                     }

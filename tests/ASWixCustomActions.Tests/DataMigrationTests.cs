@@ -16,6 +16,7 @@ namespace ASWixCustomActions.Tests
         private void WriteEducationalData()
         {
             Write(Roaming(kPast + "/user.txt"), "8.0");
+            Write(Roaming(kPast + "/Layouts/Docking/docking.xml"), "8.0");
             Write(Roaming(kPast + "/ASSettings.db"));
             Write(Roaming("Automation Studio E7.1/older.txt"));
 
@@ -43,6 +44,7 @@ namespace ASWixCustomActions.Tests
             Install("Edu");
 
             Assert.Equal("8.0", File.ReadAllText(Roaming(kCurrent + "/user.txt")));
+            Assert.Equal("8.0", File.ReadAllText(Roaming(kCurrent + "/Layouts/Docking/docking.xml")));
             Assert.False(File.Exists(Roaming(kCurrent + "/ASSettings.db")));
             Assert.False(File.Exists(Roaming(kCurrent + "/older.txt")));
 

@@ -272,12 +272,16 @@ namespace ASWixCustomActions.Scripts
                     int iLength = 0;
                     IntPtr ptrToValueName = IntPtr.Zero;
 
-                    // The length includes the terminating null character. For "abc", the length is
-                    // 4.
-                    iLength = a_value.Length + 1;
                     // The value is marshalled as ANSI, so characters outside the current code page
                     // are not preserved.
                     ptrToValueName = Marshal.StringToHGlobalAnsi(a_value);
+                    // The length is in bytes of the ANSI copy and includes the terminating null
+                    // character. For "abc", the length is 4.
+                    iLength = 1;
+                    while (Marshal.ReadByte(ptrToValueName, iLength - 1) != 0)
+                    {
+                        iLength++;
+                    }
 
                     uint result;
                     result = RegSetValueEx(uRegKey, a_name, 0, RegistryValueKind.String, ptrToValueName, iLength);

@@ -34,7 +34,8 @@ namespace ASWixCustomActions.Tests
 
         protected CustomActionTest()
         {
-            m_installDir = Path.Combine(m_root, "Program Files", "AS") + "/";
+            // Characters that take more than one byte in the ANSI code page, as on an East Asian system.
+            m_installDir = Path.Combine(m_root, "Program Files", "AS 安装") + "/";
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(m_root, "config"));
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(m_root, "Desktop"));
             Environment.SetEnvironmentVariable("WINDOWS_STUB_ROOT", Path.Combine(m_root, "stub"));

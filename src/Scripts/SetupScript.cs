@@ -454,6 +454,7 @@ namespace ASWixCustomActions.Scripts
                 // This waits for the tool to finish, so the templates are updated before setup
                 // continues.
                 proc.WaitForExit();
+                proc.Close();
             }
             catch
             {
@@ -701,14 +702,17 @@ namespace ASWixCustomActions.Scripts
                     // ASVersionSelector
                     RegistryKey destkey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"ASVersionSelector.Document\shell\open\command", RegistryKeyPermissionCheck.ReadWriteSubTree);
                     destkey.SetValue("", "\"" + latestInstallationPath + "ASVersionSelector.exe\" \"%1\"");
+                    destkey.Close();
 
                     // print
                     destkey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"ASVersionSelector.Document\shell\print\command", RegistryKeyPermissionCheck.ReadWriteSubTree);
                     destkey.SetValue("", "\"" + latestInstallationPath + "ASVersionSelector.exe\" /p \"%1\"");
+                    destkey.Close();
 
                     // printto
                     destkey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"ASVersionSelector.Document\shell\printto\command", RegistryKeyPermissionCheck.ReadWriteSubTree);
                     destkey.SetValue("", "\"" + latestInstallationPath + "ASVersionSelector.exe\" /p \"%1\" \"%2\" \"%3\" \"%4\"");
+                    destkey.Close();
 
                     // asiconhandler
                     SetupRegistryUtil.SetBothValues(RegistryHive.ClassesRoot, @"CLSID\{C39BA951-C986-4ba8-A082-AB6B92EEA2C7}", "", "ASIconHandlerShlExt Class");
@@ -725,28 +729,32 @@ namespace ASWixCustomActions.Scripts
 
                     RegistryKey asrKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@".asr");
                     asrKey.SetValue("", "ASProjetRuntime.Document");
-                    asrKey.CreateSubKey("ASProjetRuntime.Document\\ShellNew");
+                    asrKey.CreateSubKey("ASProjetRuntime.Document\\ShellNew").Close();
+                    asrKey.Close();
 
                     // PR4 extension
                     DeleteClassesRootSubKey(".pr4");
 
                     asrKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@".pr4");
                     asrKey.SetValue("", "ASProjet.Document");
-                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew");
+                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew").Close();
+                    asrKey.Close();
 
                     // PR5 extension
                     DeleteClassesRootSubKey(".pr5");
 
                     asrKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@".pr5");
                     asrKey.SetValue("", "ASProjet.Document");
-                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew");
+                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew").Close();
+                    asrKey.Close();
 
                     // PRx extension
                     DeleteClassesRootSubKey(".prx");
 
                     asrKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@".prx");
                     asrKey.SetValue("", "ASProjet.Document");
-                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew");
+                    asrKey.CreateSubKey("ASProjet.Document\\ShellNew").Close();
+                    asrKey.Close();
                 }
                 else
                 {

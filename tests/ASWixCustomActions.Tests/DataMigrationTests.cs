@@ -5,8 +5,8 @@ using Xunit;
 namespace ASWixCustomActions.Tests
 {
     /// <summary>
-    /// Job 2: the newest earlier version's roaming and program data are carried into this
-    /// edition's folders, then Libraries files that duplicate Internal Libraries are removed.
+    /// The newest earlier version's roaming and program data are carried into this edition's
+    /// folders, then Libraries files that duplicate Internal Libraries are removed.
     /// </summary>
     public class DataMigrationTests : CustomActionTest
     {

@@ -7,8 +7,8 @@ using Xunit;
 namespace ASWixCustomActions.Tests
 {
     /// <summary>
-    /// Job 1, the managed shell-extension handlers of an install, and job 10, where an uninstall
-    /// points the handlers and file associations.
+    /// The managed shell-extension handlers of an install, and where an uninstall points the
+    /// handlers and file associations.
     /// </summary>
     public class FileAssociationTests : CustomActionTest
     {

@@ -7,8 +7,8 @@ using Xunit;
 namespace ASWixCustomActions.Tests
 {
     /// <summary>
-    /// Job 4, the OPC UA server's URL reservation and certificate, and job 7, the version selector
-    /// key removed from every user profile.
+    /// The OPC UA server's URL reservation and certificate, and the version selector key removed
+    /// from every user profile.
     /// </summary>
     public class OpcAndProfileTests : CustomActionTest
     {

@@ -7,8 +7,7 @@ namespace ASWixCustomActions.Tests
     public class UninstallTests : CustomActionTest
     {
         /// <summary>
-        /// Jobs 8 and 9: the install folder goes only when empty, and the edition's desktop
-        /// shortcut is deleted.
+        /// The install folder goes only when empty, and the edition's desktop shortcut is deleted.
         /// </summary>
         [Theory]
         [InlineData(false)]

@@ -270,24 +270,24 @@ namespace ASWixCustomActions.Scripts
                 if (hrtn == 0)
                 {
                     int iLength = 0;
-                    IntPtr ptrToValueName = IntPtr.Zero;
+                    IntPtr ptrToValue = IntPtr.Zero;
 
                     // The value is marshalled as ANSI, so characters outside the current code page
                     // are not preserved.
-                    ptrToValueName = Marshal.StringToHGlobalAnsi(a_value);
+                    ptrToValue = Marshal.StringToHGlobalAnsi(a_value);
                     // The length is in bytes of the ANSI copy and includes the terminating null
                     // character. For "abc", the length is 4.
                     iLength = 1;
-                    while (Marshal.ReadByte(ptrToValueName, iLength - 1) != 0)
+                    while (Marshal.ReadByte(ptrToValue, iLength - 1) != 0)
                     {
                         iLength++;
                     }
 
                     uint result;
-                    result = RegSetValueEx(uRegKey, a_name, 0, RegistryValueKind.String, ptrToValueName, iLength);
+                    result = RegSetValueEx(uRegKey, a_name, 0, RegistryValueKind.String, ptrToValue, iLength);
                     // The unmanaged copy is freed right after the write, whatever result the write
                     // returns.
-                    Marshal.FreeHGlobal(ptrToValueName);
+                    Marshal.FreeHGlobal(ptrToValue);
                 }
             }
             finally
@@ -386,9 +386,9 @@ namespace ASWixCustomActions.Scripts
             }
             try
             {
-                using (RegistryKey uninstallKey = RegistryKey.OpenBaseKey(a_root, rvw))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(a_root, rvw))
                 {
-                    using (RegistryKey subKey = uninstallKey.OpenSubKey(a_key, true))
+                    using (RegistryKey subKey = baseKey.OpenSubKey(a_key, true))
                     {
                         if (subKey != null)
                         {

@@ -120,15 +120,15 @@ namespace ASWixCustomActions.Scripts
                 // which HKCU alone would not.
                 SelectQuery query = new SelectQuery("Win32_UserProfile");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-                foreach (ManagementObject envVar in searcher.Get())
+                foreach (ManagementObject userProfile in searcher.Get())
                 {
                     try
                     {
                         // The key is deleted from both the 32-bit and the 64-bit view of every
                         // user profile's hive. A profile whose hive is not loaded or lacks the key
                         // is skipped silently.
-                        SetupRegistryUtil.DeleteSubKeyTree(RegistryHive.Users, envVar["SID"].ToString() + "\\SOFTWARE\\Tordarel Technologies", kHKCUVersionSelectorKey, false);
-                        SetupRegistryUtil.DeleteSubKeyTree(RegistryHive.Users, envVar["SID"].ToString() + "\\SOFTWARE\\Tordarel Technologies", kHKCUVersionSelectorKey, true);
+                        SetupRegistryUtil.DeleteSubKeyTree(RegistryHive.Users, userProfile["SID"].ToString() + "\\SOFTWARE\\Tordarel Technologies", kHKCUVersionSelectorKey, false);
+                        SetupRegistryUtil.DeleteSubKeyTree(RegistryHive.Users, userProfile["SID"].ToString() + "\\SOFTWARE\\Tordarel Technologies", kHKCUVersionSelectorKey, true);
                     }
                     catch
                     {
@@ -637,25 +637,25 @@ namespace ASWixCustomActions.Scripts
         {
             try
             {
-                int sack = 0;
+                int srNumber = 0;
                 String systemInstallationPath = String.Empty;
                 String systemInstallationPathTemp = String.Empty;
 
                 // 7.X installation path
                 String version7x = "7.0.0.0";
-                String latestInstallationPath7 = GetLatestInstallationPath(version7x, a_versionCourante, out sack);
+                String latestInstallationPath7 = GetLatestInstallationPath(version7x, a_versionCourante, out srNumber);
             
             
                 // iso 6.x installation path
                 if (String.IsNullOrEmpty(latestInstallationPath7))
                 {
                     String version6x = "6.4.0.0";
-                    systemInstallationPathTemp = GetLatestInstallationPath(version6x, a_versionCourante, out sack);
+                    systemInstallationPathTemp = GetLatestInstallationPath(version6x, a_versionCourante, out srNumber);
 
                     // A 6.4 or later installation gets the handler paths redirected to it only
                     // when its service-release number is at least 3. Otherwise the code falls
                     // through to the unregister and 6.0 logic below.
-                    if( !String.IsNullOrEmpty(systemInstallationPathTemp) && sack >= 3)
+                    if( !String.IsNullOrEmpty(systemInstallationPathTemp) && srNumber >= 3)
                     {
                         systemInstallationPath = systemInstallationPathTemp;
                         systemInstallationPath = systemInstallationPath.Replace('\\', '/');
@@ -692,7 +692,7 @@ namespace ASWixCustomActions.Scripts
 
                 // 6.X installation dir
                 String version60x = "6.0.0.0";
-                String latestInstallationPath = GetLatestInstallationPath(version60x, a_versionCourante, out sack);
+                String latestInstallationPath = GetLatestInstallationPath(version60x, a_versionCourante, out srNumber);
 
                 // The 6.0+ lookup runs independently of the 6.4 test above. It decides whether the
                 // version selector document and the native icon handler still point at a remaining

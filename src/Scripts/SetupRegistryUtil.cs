@@ -167,11 +167,9 @@ namespace ASWixCustomActions.Scripts
             {
                 rw = SetupRegistryUtil.RegSAM.WOW64_64Key;
             }
-            int hResult = 0;
-
             try
             {
-                hResult = RegOpenKeyEx(a_root, a_subkey, 0, SetupRegistryUtil.RegSAM.Read | rw, out uRegKey);
+                RegOpenKeyEx(a_root, a_subkey, 0, SetupRegistryUtil.RegSAM.Read | rw, out uRegKey);
             }
             catch
             {
@@ -192,11 +190,9 @@ namespace ASWixCustomActions.Scripts
             {
                 rw = SetupRegistryUtil.RegSAM.WOW64_64Key;
             }
-            int hResult = 0;
-
             try
             {
-                hResult = RegOpenKeyEx(a_root, a_subkey, 0, SetupRegistryUtil.RegSAM.Read | rw, out uRegKey);
+                RegOpenKeyEx(a_root, a_subkey, 0, SetupRegistryUtil.RegSAM.Read | rw, out uRegKey);
             }
             catch
             {
@@ -265,8 +261,6 @@ namespace ASWixCustomActions.Scripts
                 int hrtn =
                     RegCreateKeyEx(a_root, a_key, 0, null, RegOption.NonVolatile, SetupRegistryUtil.RegSAM.Write | rw, null, out uRegKey, out regResult);
 
-                uint hResult = (uint)uRegKey;
-
                 if (hrtn == 0)
                 {
                     int iLength = 0;
@@ -283,8 +277,7 @@ namespace ASWixCustomActions.Scripts
                         iLength++;
                     }
 
-                    uint result;
-                    result = RegSetValueEx(uRegKey, a_name, 0, RegistryValueKind.String, ptrToValue, iLength);
+                    RegSetValueEx(uRegKey, a_name, 0, RegistryValueKind.String, ptrToValue, iLength);
                     // The unmanaged copy is freed right after the write, whatever result the write
                     // returns.
                     Marshal.FreeHGlobal(ptrToValue);

@@ -603,8 +603,7 @@ namespace ASWixCustomActions.Scripts
             try
             {
                 // Install Path
-                String asvsPath = a_installPath;
-                asvsPath = asvsPath.Replace('\\', '/');
+                String asvsPath = a_installPath.Replace('\\', '/');
 
                 // The native icon handler's class is removed before the managed handlers are
                 // registered. The subkey is deleted before its parent.
@@ -657,8 +656,7 @@ namespace ASWixCustomActions.Scripts
                     // through to the unregister and 6.0 logic below.
                     if( !String.IsNullOrEmpty(systemInstallationPathTemp) && srNumber >= 3)
                     {
-                        systemInstallationPath = systemInstallationPathTemp;
-                        systemInstallationPath = systemInstallationPath.Replace('\\', '/');
+                        systemInstallationPath = systemInstallationPathTemp.Replace('\\', '/');
 
                         UpdateRegistedShellExtensions64(systemInstallationPath, "{915BF03A-8880-4C5D-B563-7470D99C8E8D}");
                         UpdateRegistedShellExtensions64(systemInstallationPath, "{447FDCD4-6FFA-49A1-8201-EE874432A625}");
@@ -669,8 +667,7 @@ namespace ASWixCustomActions.Scripts
                 }
                 else
                 {
-                    systemInstallationPath = latestInstallationPath7;
-                    systemInstallationPath = systemInstallationPath.Replace('\\', '/');
+                    systemInstallationPath = latestInstallationPath7.Replace('\\', '/');
 
                     UpdateRegistedShellExtensions70(systemInstallationPath, "{915BF03A-8880-4C5D-B563-7470D99C8E8D}");
                     UpdateRegistedShellExtensions70(systemInstallationPath, "{447FDCD4-6FFA-49A1-8201-EE874432A625}");
